@@ -3,7 +3,6 @@ namespace LMLib.Tests
     using System;
     using System.Collections.Generic;
     using System.IO;
-    using System.Linq;
     using System.Text;
     using Microsoft.Speech.Tools.AppDev;
     using Xunit;
