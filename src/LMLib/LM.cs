@@ -2,6 +2,7 @@ namespace LMLib
 {
     using System;
     using System.Collections.Generic;
+    using System.Globalization;
     using System.IO;
     using System.Linq;
     using System.Text;
@@ -224,7 +225,7 @@ namespace LMLib
                         throw new InvalidDataException("Wrong number of fields in " + ngramOrder.ToString() + "-gram line: " + line);
                     }
 
-                    float logProb = float.Parse(entry[0]);
+                    float logProb = float.Parse(entry[0], CultureInfo.InvariantCulture);
 
                     int[] context = new int[ngramOrder];
 
@@ -249,7 +250,7 @@ namespace LMLib
                     float logWeightBO = 0;
                     if (entry.Length > ngramOrder + 1)
                     {
-                        logWeightBO = float.Parse(entry[ngramOrder + 1]);
+                        logWeightBO = float.Parse(entry[ngramOrder + 1], CultureInfo.InvariantCulture);
                     }
 
                     ++countOfNgramsOfCurrentOrder;
@@ -309,7 +310,7 @@ namespace LMLib
                         node.Index = index;
 
                         double gramscore = Math.Max(node.LogProb, MinLogProbValue);
-                        tw.Write(gramscore.ToString("F6") + "\t");
+                        tw.Write(gramscore.ToString("F6", CultureInfo.InvariantCulture) + "\t");
                         tw.Write(this.RecursiveCreateNGramString(node).Trim());
 
                         // only print the backoff weights if we're not at the top ngram
@@ -318,7 +319,7 @@ namespace LMLib
                             double backoffWeight = node.LogBOWeight;
                             backoffWeight = Math.Max(backoffWeight, MinLogProbValue);
 
-                            tw.Write("\t" + backoffWeight.ToString("F6"));
+                            tw.Write("\t" + backoffWeight.ToString("F6", CultureInfo.InvariantCulture));
                         }
 
                         tw.WriteLine();
@@ -369,7 +370,7 @@ namespace LMLib
                         node.Index = index;
 
                         double gramscore = Math.Max(node.LogProb, MinLogProbValue);
-                        sb.Append(gramscore.ToString("F6") + "\t");
+                        sb.Append(gramscore.ToString("F6", CultureInfo.InvariantCulture) + "\t");
                         sb.Append(this.RecursiveCreateNGramString(node).Trim());
 
                         // only print the backoff weights if we're not at the top ngram
@@ -378,7 +379,7 @@ namespace LMLib
                             double backoffWeight = node.LogBOWeight;
                             backoffWeight = Math.Max(backoffWeight, MinLogProbValue);
 
-                            sb.Append("\t" + backoffWeight.ToString("F6"));
+                            sb.Append("\t" + backoffWeight.ToString("F6", CultureInfo.InvariantCulture));
                         }
 
                         sb.AppendLine();

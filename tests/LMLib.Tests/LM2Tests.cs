@@ -2,6 +2,7 @@ namespace LMLib.Tests
 {
     using System;
     using System.Collections.Generic;
+    using System.Globalization;
     using System.IO;
     using System.Text;
     using Microsoft.Speech.Tools.AppDev;
@@ -120,6 +121,23 @@ ngram 3=1
             }
 
             Assert.Equal(-0.05, reloaded.Lgprb("c", new[] { "b", "a" }), 5);
+
+            // ARPA numbers take a dot whatever the current culture
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                LM2 german = Load(Trigram);
+                Assert.Equal(-0.05, german.Lgprb("c", new[] { "b", "a" }), 5);
+                StringWriter germanTw = new StringWriter();
+                german.SaveModelARPA(germanTw);
+                Assert.Contains("-0.050000\ta\tb\tc", germanTw.ToString());
+                Assert.Equal(germanTw.ToString(), Save(german));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
