@@ -950,7 +950,7 @@ namespace LMLib
 
         private void CalcuateProbabilities()
         {
-            this.modifiedAbsoluteDiscounter = new ModifiedAbsoluteDiscounter((ILMCountMetaData)this.countMetaData, this.countMetaData.NumNgramsPerOrder.Length, this.log);
+            this.modifiedAbsoluteDiscounter = new ModifiedAbsoluteDiscounter(this.countMetaData, this.countMetaData.NumNgramsPerOrder.Length, this.log);
             this.BreadthFirstVisitContexts(this.CalculateProbability, false);
         }
 
@@ -967,14 +967,14 @@ namespace LMLib
             // unigram
             if (node.ParentIndex == 0)
             {
-                node.LogProb = (float)Math.Log10((double)node.Count / (double)this.countMetaData.TotalUnigramCount);
+                node.LogProb = (float)Math.Log10((double)node.Count / this.countMetaData.TotalUnigramCount);
                 return;
             }
 
-            double discountedCount = this.modifiedAbsoluteDiscounter.GetDiscountedCount((long)node.Count, nodeOrder);
+            double discountedCount = this.modifiedAbsoluteDiscounter.GetDiscountedCount(node.Count, nodeOrder);
             if (discountedCount <= 0)
             {
-                node.LogProb = (float)MinLogProbValue;
+                node.LogProb = MinLogProbValue;
             }
             else
             {
