@@ -316,8 +316,7 @@ namespace LMLib
                         // only print the backoff weights if we're not at the top ngram
                         if (level != ngramOrder)
                         {
-                            double backoffWeight = node.LogBOWeight;
-                            backoffWeight = Math.Max(backoffWeight, MinLogProbValue);
+                            double backoffWeight = Math.Max(node.LogBOWeight, MinLogProbValue);
 
                             tw.Write("\t" + backoffWeight.ToString("F6", CultureInfo.InvariantCulture));
                         }
@@ -376,8 +375,7 @@ namespace LMLib
                         // only print the backoff weights if we're not at the top ngram
                         if (level != ngramOrder)
                         {
-                            double backoffWeight = node.LogBOWeight;
-                            backoffWeight = Math.Max(backoffWeight, MinLogProbValue);
+                            double backoffWeight = Math.Max(node.LogBOWeight, MinLogProbValue);
 
                             sb.Append("\t" + backoffWeight.ToString("F6", CultureInfo.InvariantCulture));
                         }
@@ -837,8 +835,6 @@ namespace LMLib
 
             for (int i = contextLength - 1; i >= 0; i--)
             {
-                int word = ngram[i];
-
                 if (nd.FollowersIndexes != null)
                 {
                     int index = nd.FollowersIndexes.BinarySearch(ngram[i], nd);
@@ -1026,10 +1022,7 @@ namespace LMLib
             int reverseContextLength = wrdsCxtReverse == null ? 0 : wrdsCxtReverse.Length;
 
             // number of words in the language model
-            int numWords;
-
-            NGramNode unigram = new NGramNode(0, this.ngramTrie);
-            numWords = unigram.FollowersIndexes.Count;
+            int numWords = new NGramNode(0, this.ngramTrie).FollowersIndexes.Count;
 
             // if every word is in the context
             if (node.FollowersIndexes.Count == numWords)
