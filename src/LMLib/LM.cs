@@ -86,7 +86,7 @@ namespace LMLib
             Array.Copy(numNgramsPerOrder.ToArray(), this.countMetaData.NumNgramsPerOrder, numNgramsPerOrder.Count);
         }
 
-        #region Internal classes
+        #region Internal properties
 
         internal NgramTrie NgramTrie
         {
@@ -549,7 +549,7 @@ namespace LMLib
         public void CalculateProbabilitesAndBackoffWeights()
         {
             this.ngramTrie.RefreshMetaData();
-            this.CalcuateProbabilities();
+            this.CalculateProbabilities();
             this.UpdateBOWgts();
         }
 
@@ -944,7 +944,7 @@ namespace LMLib
             this.BreadthFirstVisitContexts(this.UpdateBackoffWeights, false);
         }
 
-        private void CalcuateProbabilities()
+        private void CalculateProbabilities()
         {
             this.modifiedAbsoluteDiscounter = new ModifiedAbsoluteDiscounter(this.countMetaData, this.countMetaData.NumNgramsPerOrder.Length, this.log);
             this.BreadthFirstVisitContexts(this.CalculateProbability, false);
@@ -1119,11 +1119,11 @@ namespace LMLib
                     lvl = i;
                 }
 
-                foreach (var m in this.ngramTrie.TrieLevelList[lvl])
+                foreach (var followers in this.ngramTrie.TrieLevelList[lvl])
                 {
-                    foreach (var p in m)
+                    foreach (var index in followers)
                     {
-                        nd.Index = p;
+                        nd.Index = index;
                         visit(nd, lvl + 1);
                     }
                 }
